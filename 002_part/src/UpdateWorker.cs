@@ -31,7 +31,7 @@ internal static class UpdateWorker
             {
                 using (Process target = Process.GetProcessById(parent))
                 {
-                    if (target.StartTime.ToUniversalTime().Ticks != expected || target.WaitForExit(60000) == false)
+                    if (Math.Abs(target.StartTime.ToUniversalTime().Ticks - expected) > TimeSpan.TicksPerSecond || Wait(target) == false)
                     {
                         throw new IOException("The application did not exit");
                     }
@@ -85,6 +85,16 @@ internal static class UpdateWorker
             }
             return 1;
         }
+    }
+
+    private static bool Wait(Process target)
+    {
+        for (int i = 0; i < 600 && !target.HasExited; i++)
+        {
+            System.Threading.Thread.Sleep(100);
+            target.Refresh();
+        }
+        return target.HasExited;
     }
 
     private static void Verify(string file, string hash)
