@@ -9,7 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 namespace RealFat32.Tests {
-public class UpdateServiceTests {
+[Collection("Ui")] public class UpdateServiceTests {
  sealed class Server : HttpMessageHandler {
   public Dictionary<string,byte[]> Files=new Dictionary<string,byte[]>();
   protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage m,CancellationToken t){byte[] b;
