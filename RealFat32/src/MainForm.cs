@@ -1,4 +1,3 @@
-using RealFat32;
 using System;
 using System.Drawing;
 using System.Linq;
@@ -9,8 +8,8 @@ using System.Windows.Forms;
 
 namespace RealFat32 {
     public sealed class MainForm : Form {
-        private readonly ComboBox units, clusters;
-        private readonly TextBox label;
+        private readonly ComboBox drives, clusters;
+        private readonly TextBox volumeLabel;
         private readonly Label detail, protection, status;
         private readonly Button refresh, format, admin, settings = new Button(), updates = new Button(), about = new Button();
         private readonly Label updateStatus = new Label();
@@ -55,25 +54,25 @@ namespace RealFat32 {
             headerRow.Controls.Add(settings, 1, 0);
             layout.Controls.Add(headerRow, 0, 0);
             layout.Controls.Add(new Label { Text = "01   ELIGE UNA UNIDAD", ForeColor = Brand.Muted, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 1);
-            var unitRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Margin = Padding.Empty };
-            unitRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); unitRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 133));
-            units = new DarkComboBox(); SetupCombo(units); units.AccessibleName = "Unidad de destino"; units.Dock = DockStyle.Fill; units.Margin = new Padding(0, 4, 12, 0);
+            var driveRow = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, Margin = Padding.Empty };
+            driveRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); driveRow.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 133));
+            drives = new DarkComboBox(); SetupCombo(drives); drives.AccessibleName = "Unidad de destino"; drives.Dock = DockStyle.Fill; drives.Margin = new Padding(0, 4, 12, 0);
             refresh = new Button(); SetupButton(refresh, "↻  Actualizar", false); refresh.Dock = DockStyle.Fill; refresh.Margin = new Padding(0, 0, 0, 8);
-            unitRow.Controls.Add(units, 0, 0); unitRow.Controls.Add(refresh, 1, 0); layout.Controls.Add(unitRow, 0, 2);
+            driveRow.Controls.Add(drives, 0, 0); driveRow.Controls.Add(refresh, 1, 0); layout.Controls.Add(driveRow, 0, 2);
 
-            var unitCard = new TableLayoutPanel { Name = "card", BackColor = Brand.Surface, Dock = DockStyle.Fill, Padding = new Padding(16, 12, 16, 10), RowCount = 2, Margin = new Padding(0, 3, 0, 9) };
-            unitCard.RowStyles.Add(new RowStyle(SizeType.Percent, 65)); unitCard.RowStyles.Add(new RowStyle(SizeType.Percent, 35));
+            var driveCard = new TableLayoutPanel { Name = "card", BackColor = Brand.Surface, Dock = DockStyle.Fill, Padding = new Padding(16, 12, 16, 10), RowCount = 2, Margin = new Padding(0, 3, 0, 9) };
+            driveCard.RowStyles.Add(new RowStyle(SizeType.Percent, 65)); driveCard.RowStyles.Add(new RowStyle(SizeType.Percent, 35));
             detail = new Label { Dock = DockStyle.Fill, ForeColor = Color.White }; protection = new Label { Dock = DockStyle.Fill, ForeColor = Brand.Accent };
-            unitCard.Controls.Add(detail, 0, 0); unitCard.Controls.Add(protection, 0, 1); layout.Controls.Add(unitCard, 0, 3);
+            driveCard.Controls.Add(detail, 0, 0); driveCard.Controls.Add(protection, 0, 1); layout.Controls.Add(driveCard, 0, 3);
 
             var options = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 3, Margin = Padding.Empty };
             options.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50)); options.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             options.RowStyles.Add(new RowStyle(SizeType.Absolute, 31)); options.RowStyles.Add(new RowStyle(SizeType.Absolute, 37)); options.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             options.Controls.Add(new Label { Text = "02   ETIQUETA DEL VOLUMEN", ForeColor = Brand.Muted, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
             options.Controls.Add(new Label { Text = "TAMAÑO DE CLÚSTER", ForeColor = Brand.Muted, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 1, 0);
-            label = new TextBox { Text = "REALFAT32", MaxLength = 11, CharacterCasing = CharacterCasing.Upper, BackColor = Brand.Surface, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 18, 0), AccessibleName = "Etiqueta del volumen, máximo 11 caracteres" };
+            volumeLabel = new TextBox { Text = "REALFAT32", MaxLength = 11, CharacterCasing = CharacterCasing.Upper, BackColor = Brand.Surface, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 18, 0), AccessibleName = "Etiqueta del volumen, máximo 11 caracteres" };
             clusters = new DarkComboBox(); SetupCombo(clusters); clusters.Items.AddRange(new object[] { "Automático (recomendado)", "4 KiB", "8 KiB", "16 KiB", "32 KiB" }); clusters.SelectedIndex = 0; clusters.Dock = DockStyle.Fill; clusters.Margin = Padding.Empty; clusters.AccessibleName = "Tamaño de clúster";
-            options.Controls.Add(label, 0, 1); options.Controls.Add(clusters, 1, 1);
+            options.Controls.Add(volumeLabel, 0, 1); options.Controls.Add(clusters, 1, 1);
             var note = new Label { Text = "Formato rápido · FAT32 admite archivos de hasta 4 GiB menos 1 byte.", ForeColor = Brand.Muted, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
             options.Controls.Add(note, 0, 2); options.SetColumnSpan(note, 2); layout.Controls.Add(options, 0, 4);
 
@@ -106,8 +105,8 @@ namespace RealFat32 {
             footer.Controls.Add(updateStatus, 0, 4);
             layout.Controls.Add(footer, 0, 6);
 
-            refresh.Click += async (_, _) => await RefreshUnits();
-            units.SelectedIndexChanged += (_, _) => UpdateSelection();
+            refresh.Click += async (_, _) => await RefreshDrives();
+            drives.SelectedIndexChanged += (_, _) => UpdateSelection();
             format.Click += async (_, _) => await StartFormat();
             admin.Click += (_, _) => { if (demo) using (var completed = new SuccessForm("E:", true)) completed.ShowDialog(this); else Elevate(); };
             settings.Click += (_, _) => { using (var dialog = new SettingsForm()) if (dialog.ShowDialog(this) == DialogResult.OK) ApplyPreferences(); };
@@ -119,7 +118,7 @@ namespace RealFat32 {
             FormClosing += (_, e) => { if (busy) e.Cancel = true; };
             Shown += async (_, _) => {
                 updateTimer.Start();
-                await RefreshUnits();
+                await RefreshDrives();
                 if (!demo && !IsDisposed) await CheckUpdates();
             };
             Ui.Capture(this);
@@ -133,8 +132,8 @@ namespace RealFat32 {
 
         private void ApplyPreferences() {
             Ui.Apply(this);
-            units.AccessibleName = Ui.T("Unidad de destino"); clusters.AccessibleName = Ui.T("Tamaño de clúster");
-            label.AccessibleName = Ui.T("Etiqueta del volumen, máximo 11 caracteres"); clusters.Items[0] = Ui.T("Automático (recomendado)");
+            drives.AccessibleName = Ui.T("Unidad de destino"); clusters.AccessibleName = Ui.T("Tamaño de clúster");
+            volumeLabel.AccessibleName = Ui.T("Etiqueta del volumen, máximo 11 caracteres"); clusters.Items[0] = Ui.T("Automático (recomendado)");
             var previous = header.Image; header.Image = Brand.Banner(520, 132, Ui.Window, Ui.Text, Ui.Muted, Ui.T("Tus unidades. FAT32. Sin vueltas."));
             if (previous != null) previous.Dispose();
             admin.Visible = demo || !Volumes.IsAdmin;
@@ -204,11 +203,11 @@ namespace RealFat32 {
             } catch (System.ComponentModel.Win32Exception) { status.Text = Ui.T("No se concedieron permisos de administrador."); }
         }
         private void SetBusy(bool value) {
-            busy = value; refresh.Enabled = units.Enabled = label.Enabled = clusters.Enabled = admin.Enabled = settings.Enabled = !value;
+            busy = value; refresh.Enabled = drives.Enabled = volumeLabel.Enabled = clusters.Enabled = admin.Enabled = settings.Enabled = !value;
             updates.Enabled = !value && !checkingUpdates; about.Enabled = !value; UpdateSelection();
         }
         private void UpdateSelection() {
-            var v = units.SelectedItem as Volume;
+            var v = drives.SelectedItem as Volume;
             format.Enabled = !busy && !demo && v != null && v.Allowed;
             format.Text = Ui.T(demo || Volumes.IsAdmin ? "Formatear en FAT32" : "Continuar como administrador");
             if (v == null) {
@@ -224,26 +223,26 @@ namespace RealFat32 {
             detail.BackColor = protection.BackColor = Ui.Surface;
         }
         public void SetDemo() {
-            units.Items.Clear(); units.Items.Add(new Volume { Letter = "E:", Label = "MI PENDRIVE", Size = 68719476736, Free = 54760833024, Disk = 2, Model = "USB Flash Drive", FileSystem = "exFAT", SectorSize = 512, PartitionStyle = 1 });
-            units.SelectedIndex = 0; status.Text = Ui.T("Vista de demostración · no realiza operaciones de disco.");
+            drives.Items.Clear(); drives.Items.Add(new Volume { Letter = "E:", Label = "MI PENDRIVE", Size = 68719476736, Free = 54760833024, Disk = 2, Model = "USB Flash Drive", FileSystem = "exFAT", SectorSize = 512, PartitionStyle = 1 });
+            drives.SelectedIndex = 0; status.Text = Ui.T("Vista de demostración · no realiza operaciones de disco.");
         }
-        private async System.Threading.Tasks.Task RefreshUnits() {
+        private async System.Threading.Tasks.Task RefreshDrives() {
             if (demo) { SetDemo(); return; }
-            var previous = (units.SelectedItem as Volume)?.Fingerprint; SetBusy(true); status.Text = Ui.T("Consultando unidades y protecciones de Windows…");
+            var previous = (drives.SelectedItem as Volume)?.Fingerprint; SetBusy(true); status.Text = Ui.T("Consultando unidades y protecciones de Windows…");
             try {
                 var volumes = await System.Threading.Tasks.Task.Run(() => Volumes.Scan());
-                units.Items.Clear(); foreach (var v in volumes) units.Items.Add(v);
-                units.SelectedItem = volumes.FirstOrDefault(v => v.Fingerprint == previous);
+                drives.Items.Clear(); foreach (var v in volumes) drives.Items.Add(v);
+                drives.SelectedItem = volumes.FirstOrDefault(v => v.Fingerprint == previous);
                 status.Text = volumes.Count + Ui.T(" volumen(es) detectado(s). Selecciona una unidad.");
-            } catch (Exception ex) { units.Items.Clear(); status.Text = Ui.T("No se pudieron consultar las unidades: ") + Ui.Error(ex.Message); }
+            } catch (Exception ex) { drives.Items.Clear(); status.Text = Ui.T("No se pudieron consultar las unidades: ") + Ui.Error(ex.Message); }
             finally { SetBusy(false); }
         }
 
         private async System.Threading.Tasks.Task StartFormat() {
-            var v = units.SelectedItem as Volume; if (v == null || !v.Allowed || busy || demo) return;
+            var v = drives.SelectedItem as Volume; if (v == null || !v.Allowed || busy || demo) return;
             if (!Volumes.IsAdmin) { Elevate(); return; }
             var cluster = new[] { 0, 4096, 8192, 16384, 32768 }[clusters.SelectedIndex]; string name;
-            try { name = Fat32.NormalizeLabel(label.Text); if (cluster == 0) FatLayout.Automatic(v.Size, (int)v.SectorSize); else new FatLayout(v.Size, (int)v.SectorSize, cluster); }
+            try { name = Fat32.NormalizeLabel(volumeLabel.Text); if (cluster == 0) FatLayout.Automatic(v.Size, (int)v.SectorSize); else new FatLayout(v.Size, (int)v.SectorSize, cluster); }
             catch (ArgumentException ex) { MessageBox.Show(this, Ui.Error(ex.Message), Ui.T("Revisa las opciones"), MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
             using (var confirm = new ConfirmForm(v, null)) if (confirm.ShowDialog(this) != DialogResult.OK) return;
             SetBusy(true); progress.Value = 0; lastProgress = -1; var completed = false;
@@ -253,7 +252,7 @@ namespace RealFat32 {
                 completed = true; using (var success = new SuccessForm(v.Letter, false)) success.ShowDialog(this);
             } catch (Exception ex) { MessageBox.Show(this, Ui.Error(ex.Message), Ui.T("No se completó el formato"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
             finally { SetBusy(false); }
-            await RefreshUnits(); if (completed) status.Text = Ui.T("Formato finalizado en ") + v.Letter + Ui.T(" · FAT32 listo.");
+            await RefreshDrives(); if (completed) status.Text = Ui.T("Formato finalizado en ") + v.Letter + Ui.T(" · FAT32 listo.");
         }
     }
 }
