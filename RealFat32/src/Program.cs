@@ -14,7 +14,7 @@ namespace RealFat32 {
                 Ui.Night=Array.IndexOf(args,"--night")>=0;Ui.Language="es";
                 foreach(string arg in args) if(arg=="--lang=en")Ui.Language="en"; else if(arg=="--lang=pt")Ui.Language="pt";
                 if(args[0]!="--screenshot") {
-                    using(Form form=args[0]=="--success-screenshot" ? (Form)new SuccessForm("E:",true) : new ConfirmForm(new Volume{Letter="E:",Model="USB Flash Drive",Size=68719476736,Label="USB",Disk=2})) {
+                    using(Form form=args[0]=="--success-screenshot" ? new SuccessForm("E:",true) : new ConfirmForm(new Volume{Letter="E:",Model="USB Flash Drive",Size=68719476736,Label="USB",Disk=2})) {
                         form.Show();
                         if(form is SuccessForm success) success.PreviewAt(1.1);
                         Application.DoEvents();Capture(form,args[1]);return;
@@ -41,11 +41,11 @@ namespace RealFat32 {
         public int Major,Minor,Patch,Stage,Sequence;public string Value;
         public static ReleaseVersion Parse(string value) {
             var match=System.Text.RegularExpressions.Regex.Match(value??"","^v?(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)\\.(0|[1-9][0-9]*)(?:-(alpha|beta|rc)\\.(0|[1-9][0-9]*))?$");
-            int number,minor,patch,iteration = 0;
-            if(!match.Success || !int.TryParse(match.Groups[1].Value,out number) || !int.TryParse(match.Groups[2].Value,out minor) || !int.TryParse(match.Groups[3].Value,out patch) ||
-                (match.Groups[4].Success && !int.TryParse(match.Groups[5].Value,out iteration))) return null;
+            int major,minor,patch,sequence = 0;
+            if(!match.Success || !int.TryParse(match.Groups[1].Value,out major) || !int.TryParse(match.Groups[2].Value,out minor) || !int.TryParse(match.Groups[3].Value,out patch) ||
+                (match.Groups[4].Success && !int.TryParse(match.Groups[5].Value,out sequence))) return null;
             int stage = !match.Groups[4].Success ? 3 : match.Groups[4].Value == "rc" ? 2 : match.Groups[4].Value == "beta" ? 1 : 0;
-            return new ReleaseVersion { Major=number,Minor=minor,Patch=patch,Stage=stage,Sequence=iteration,Value=value.TrimStart('v') };
+            return new ReleaseVersion { Major=major,Minor=minor,Patch=patch,Stage=stage,Sequence=sequence,Value=value.TrimStart('v') };
         }
         public int CompareTo(ReleaseVersion other) {
             if(other==null)return 1;int[] left={Major,Minor,Patch,Stage,Sequence},right={other.Major,other.Minor,other.Patch,other.Stage,other.Sequence};
@@ -72,9 +72,9 @@ namespace RealFat32 {
             using(SolidBrush fill=new SolidBrush(Ui.Night?Color.FromArgb(20,68,53):Color.FromArgb(222,246,230)))g.FillEllipse(fill,310-size-10,109-size-10,(size+10)*2,(size+10)*2);
             using(Pen ring=new Pen(Ui.Green,4))g.DrawArc(ring,310-size,109-size,size*2,size*2,-90,Math.Max(1,progress*360));
             float mark=(float)Math.Max(0,Math.Min(1,(seconds-.2)/.45));PointF a=new PointF(290,109),b=new PointF(304,123),c=new PointF(332,93);
-            using(Pen white=new Pen(Ui.Green,6){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round,LineJoin=System.Drawing.Drawing2D.LineJoin.Round}){
-                if(mark>0)g.DrawLine(white,a,new PointF(a.X+(b.X-a.X)*Math.Min(1,mark*2),a.Y+(b.Y-a.Y)*Math.Min(1,mark*2)));
-                if(mark>.5f)g.DrawLine(white,b,new PointF(b.X+(c.X-b.X)*(mark*2-1),b.Y+(c.Y-b.Y)*(mark*2-1)));
+            using(Pen check=new Pen(Ui.Green,6){StartCap=System.Drawing.Drawing2D.LineCap.Round,EndCap=System.Drawing.Drawing2D.LineCap.Round,LineJoin=System.Drawing.Drawing2D.LineJoin.Round}){
+                if(mark>0)g.DrawLine(check,a,new PointF(a.X+(b.X-a.X)*Math.Min(1,mark*2),a.Y+(b.Y-a.Y)*Math.Min(1,mark*2)));
+                if(mark>.5f)g.DrawLine(check,b,new PointF(b.X+(c.X-b.X)*(mark*2-1),b.Y+(c.Y-b.Y)*(mark*2-1)));
             }
             Center(g,"OK",164,15,FontStyle.Bold,Ui.Green);
             Center(g,Ui.T("Disco totalmente formateado"),202,21,FontStyle.Bold,Ui.Text);
