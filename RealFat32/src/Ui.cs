@@ -85,7 +85,7 @@ static class Ui {
  Add("Usa letras sin acentos, números, espacios o guiones para la etiqueta.","Use unaccented letters, numbers, spaces or hyphens for the label.","Use letras sem acentos, números, espaços ou hífens no rótulo.");
  Add("Inicializando tablas FAT…","Initializing FAT tables…","Inicializando tabelas FAT…");Add("Guardando sector de arranque…","Saving boot sector…","Salvando setor de inicialização…");
  }
- public static string T(string s){string[] b;return strings.TryGetValue(s,out b)?b[Language=="en"?1:(Language=="pt"?2:0)]:s;}
+ public static string T(string s){string[] texts;return strings.TryGetValue(s,out texts)?texts[Language=="en"?1:(Language=="pt"?2:0)]:s;}
  public static string Error(string s){if(Language=="es"||s==null)return s;foreach(string k in strings.Keys.OrderByDescending(k=>k.Length))s=s.Replace(k,T(k));return s;}
  public static string Item(object item){var v=item as Volume;return v==null?T(item.ToString()):v.Letter+"   "+(string.IsNullOrEmpty(v.Label)?T("Sin etiqueta"):v.Label)+"   ·   "+Volume.Human(v.Size);}
  public static void Capture(Control c){if(strings.ContainsKey(c.Text))c.Tag=c.Text;foreach(Control child in c.Controls)Capture(child);}
