@@ -16,7 +16,7 @@ internal static class UpdateWorker
         bool replaced = false;
         try
         {
-            if (args.Length != 6 || int.TryParse(args[0], out int parent) == false || long.TryParse(args[1], out long expected) == false || Regex.IsMatch(args[4], "^[a-fA-F0-9]{64}$") == false)
+            if (args.Length != 6 || !int.TryParse(args[0], out int parent) || !long.TryParse(args[1], out long expected) || !Regex.IsMatch(args[4], "^[a-fA-F0-9]{64}$"))
             {
                 throw new ArgumentException("Invalid updater arguments");
             }
@@ -31,7 +31,7 @@ internal static class UpdateWorker
             {
                 using (Process target = Process.GetProcessById(parent))
                 {
-                    if (Math.Abs(target.StartTime.ToUniversalTime().Ticks - expected) > TimeSpan.TicksPerSecond || Wait(target) == false)
+                    if (Math.Abs(target.StartTime.ToUniversalTime().Ticks - expected) > TimeSpan.TicksPerSecond || !Wait(target))
                     {
                         throw new IOException("The application did not exit");
                     }
